@@ -47,7 +47,7 @@ sealed class Engine : IWaveProvider
     const int Mask = (1 << 18) - 1;
     readonly float[] _ring = new float[Mask + 1];
     long _w, _rd;
-    int _hold, _max, _rate;
+    int _hold, _blk, _rate;
     bool _primed;
     float[] _tmp = new float[0], _mic = new float[0];
     readonly MonoResampler _rs = new();
@@ -126,9 +126,8 @@ sealed class Engine : IWaveProvider
             _chain = new Chain(FsInt);
             _chain.Configure(c);
             _lim = new Limiter(FsInt);
-            // Steady holds about 120 ms of voice against a jittery source, else 20 ms.
+            // Steady holds about 120 ms of voice against a jittery source, else 20 ms to start.
             _hold = FsInt * (c.Steady ? 120 : 20) / 1000;
-            _max = _hold * 3 + FsInt / 10;
             lock (_ring) { _w = _rd = 0; _primed = false; _rate = 0; }
             _zeros = 0; Silent = false;
             Live = true;
@@ -245,9 +244,10 @@ sealed class Engine : IWaveProvider
             _w += m;
             // A source faster than the speaker piles up: drop the oldest, and tell the echo
             // remover the voice jumped.
-            if (_w - _rd > _max)
+            long keep = _hold + _blk;
+            if (_w - _rd > 2 * keep + FsInt / 10)
             {
-                int drop = (int)(_w - _rd - _hold);
+                int drop = (int)(_w - _rd - keep);
                 _rd += drop;
                 _echo.MicSkipped(drop);
             }
@@ -273,10 +273,13 @@ sealed class Engine : IWaveProvider
         int got;
         lock (_ring)
         {
-            // Take voice only once enough is buffered; after running dry, fill up again first.
+            // Take voice only once enough is buffered; after running dry, fill up again first,
+            // and hold twice as much from then on (up to 300 ms) against a source this jittery.
             long fill = _w - _rd;
+            _blk = n;
             if (!_primed && fill >= n + _hold) _primed = true;
             got = _primed ? (int)Math.Min(n, fill) : 0;
+            if (got < n && _primed) _hold = Math.Min(_hold * 2, FsInt * 3 / 10);
             if (got < n) _primed = false;
             for (int i = 0; i < got; i++) _v[i] = _ring[(_rd + i) & Mask];
             _rd += got;

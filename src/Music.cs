@@ -26,7 +26,8 @@ sealed class Music
     public double Position { get; private set; }
     public Action OnChange;
 
-    internal static WaveStream Read(string file) => file.EndsWith(".wav", StringComparison.OrdinalIgnoreCase)
+    // A link goes to Media Foundation whatever its name ends with.
+    internal static WaveStream Read(string file) => file.EndsWith(".wav", StringComparison.OrdinalIgnoreCase) && !file.Contains("://")
         ? new WaveFileReader(file) : new MediaFoundationReader(file);
 
     public void Open(string fileOrLink, string title)

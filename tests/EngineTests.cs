@@ -2,8 +2,9 @@ namespace MicFlow.Tests;
 
 using System.Diagnostics;
 using System.Text.Json.Nodes;
-using NAudio.Wave;
 
+// Engine.Shared is one for all: its tests take turns.
+[Collection("Engine")]
 public class EngineTests
 {
     static readonly Engine E = Engine.Shared;
@@ -74,6 +75,7 @@ public class EngineTests
     [Fact]
     public void NoDeviceIsAnErrorAtOnce()
     {
+        string was = Environment.GetEnvironmentVariable("MICFLOW_SOUND_DIR");
         Environment.SetEnvironmentVariable("MICFLOW_SOUND_DIR", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "micflow-none")).FullName);
         var sw = Stopwatch.StartNew();
         var events = GoLive(clock: false);
@@ -82,5 +84,6 @@ public class EngineTests
         Assert.Equal("speaker", E.LastError);
         Assert.Contains("error", events);
         E.Stop();
+        Environment.SetEnvironmentVariable("MICFLOW_SOUND_DIR", was);
     }
 }

@@ -73,7 +73,7 @@ public class MusicTests
     static void Live(bool duck, Action run)
     {
         var e = Engine.Shared;
-        e.Settings(new JsonObject { ["musicVol"] = 50, ["duck"] = duck, ["guard"] = false });
+        e.Settings(new JsonObject { ["musicVol"] = 50.0, ["duck"] = duck, ["guard"] = false });
         e.TestSource = true; e.ClockOnly = true; e.Mute = true;
         // Played at once, as a link is: the song starts when its load ends.
         M.OnChange = null;

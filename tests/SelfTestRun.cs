@@ -1,3 +1,6 @@
+// The sound runs in real time on two cores: the tests take turns.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MicFlow.Tests;
 
 using System.Diagnostics;

@@ -1,5 +1,6 @@
-// Stand-in for Edge WebView2's browser process (Windows only): Debian's chromium, started headless
-// and driven over the DevTools protocol on a loopback websocket.
+// Stand-in for Edge WebView2's core (Microsoft.Web.WebView2.Core, Windows only): the members MainForm
+// and SelfTest use, run on Debian's chromium, started headless and driven over the DevTools protocol
+// on a loopback websocket.
 namespace Microsoft.Web.WebView2.Core;
 
 using System.Collections.Concurrent;
@@ -237,10 +238,8 @@ public sealed class CoreWebView2
             case "Network.responseReceived" when (string)p["requestId"] == _doc: _status = (int)p["response"]["status"]; break;
             case "Network.loadingFailed" when (string)p["requestId"] == _doc:
                 _status = -1;
-                string err = (string)p["errorText"];
-                Done(false, err.Contains("ABORTED") ? CoreWebView2WebErrorStatus.OperationCanceled
-                    : err.Contains("NAME_NOT_RESOLVED") ? CoreWebView2WebErrorStatus.HostNameNotResolved
-                    : err.Contains("CONNECTION") ? CoreWebView2WebErrorStatus.CannotConnect : CoreWebView2WebErrorStatus.UnexpectedError, 0);
+                Done(false, (bool?)p["canceled"] == true || ((string)p["errorText"]).Contains("ABORTED")
+                    ? CoreWebView2WebErrorStatus.OperationCanceled : CoreWebView2WebErrorStatus.UnexpectedError, 0);
                 break;
             case "Page.loadEventFired" when _status >= 0: Done(true, CoreWebView2WebErrorStatus.Unknown, _status); break;
         }
@@ -323,7 +322,7 @@ public enum CoreWebView2ScriptDialogKind { Alert, Confirm, Prompt, Beforeunload 
 public enum CoreWebView2PermissionKind { UnknownPermission, Autoplay = 9 }
 public enum CoreWebView2PermissionState { Default, Allow, Deny }
 public enum CoreWebView2CapturePreviewImageFormat { Png, Jpeg }
-public enum CoreWebView2WebErrorStatus { Unknown, CannotConnect = 12, HostNameNotResolved, OperationCanceled, UnexpectedError = 16 }
+public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled = 14, UnexpectedError = 16 }
 
 public sealed class CoreWebView2WebResourceRequest
 {

@@ -11,7 +11,7 @@ public class WebView2 : Control
     Bitmap _frame;   // the page's latest frame; touched on the window's thread only
 
     public WebView2() => SetStyle(ControlStyles.Selectable | ControlStyles.UserPaint |
-        ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+        ControlStyles.AllPaintingInWmPaint, true);
 
     public CoreWebView2 CoreWebView2 { get; private set; }
 
@@ -30,17 +30,14 @@ public class WebView2 : Control
     public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
     {
         var w = await CoreWebView2.CreateAsync(environment ?? await CoreWebView2Environment.CreateAsync());
-        w.Frame = (jpeg, ack) =>
+        // Acked once shown, so chromium sends frames no faster than the window paints them.
+        w.Frame = (jpeg, ack) => w.Ui(() =>
         {
-            var b = new Bitmap(new MemoryStream(jpeg));
-            w.Ui(() =>
-            {
-                _frame?.Dispose();
-                _frame = b;
-                Invalidate();
-                Send("Page.screencastFrameAck", new() { ["sessionId"] = ack });
-            });
-        };
+            _frame?.Dispose();
+            _frame = new Bitmap(new MemoryStream(jpeg));
+            Invalidate();
+            Send("Page.screencastFrameAck", new() { ["sessionId"] = ack });
+        });
         CoreWebView2 = w;
         DefaultBackgroundColor = _bg;
         Viewport();
@@ -58,11 +55,14 @@ public class WebView2 : Control
         Viewport();
     }
 
-    protected override void OnPaintBackground(PaintEventArgs e) => e.Graphics.Clear(_bg);
+    // Painted whole in OnPaint: a frame over a cleared background would flicker, and Mono's
+    // OptimizedDoubleBuffer shows nothing drawn this way.
+    protected override void OnPaintBackground(PaintEventArgs e) { }
 
     protected override void OnPaint(PaintEventArgs e)
     {
-        if (_frame != null) e.Graphics.DrawImage(_frame, 0, 0, _frame.Width, _frame.Height);
+        if (_frame?.Size != Size) e.Graphics.Clear(_bg);
+        if (_frame != null) e.Graphics.DrawImageUnscaled(_frame, 0, 0);
     }
 
     static int Mods() => ((ModifierKeys & Keys.Alt) != 0 ? 1 : 0) | ((ModifierKeys & Keys.Control) != 0 ? 2 : 0) |
