@@ -2,7 +2,6 @@ namespace MicFlow;
 
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
-using NAudio.Wave.SampleProviders;
 
 /// <summary>The song mixed under the voice. The UI thread opens, plays and seeks; the engine's
 /// audio thread pulls it through Mix, so the reader is only touched under the lock.</summary>
@@ -155,15 +154,10 @@ sealed class Preview : IDisposable
         _r = Music.Read(file);
         try
         {
-            var dev = Devices.Pick(DataFlow.Render, outKey);
-            var mix = dev.AudioClient.MixFormat;
-            // Shared mode takes the device's own rate and layout, so the take is brought to them.
-            var s = _r.ToSampleProvider();
-            if (s.WaveFormat.Channels == 1 && mix.Channels > 1) s = s.ToStereo();
-            if (s.WaveFormat.SampleRate != mix.SampleRate) s = new WdlResamplingSampleProvider(s, mix.SampleRate);
-            _out = new WasapiOut(dev, AudioClientShareMode.Shared, true, 100);
+            // Shared mode brings the take to the device's own rate and layout itself.
+            _out = new WasapiOut(Devices.Pick(DataFlow.Render, outKey), AudioClientShareMode.Shared, true, 100);
             _out.PlaybackStopped += (_, _) => onEnd();
-            _out.Init(s.ToWaveProvider());
+            _out.Init(_r);
             _out.Play();
         }
         catch { _out?.Dispose(); _r.Dispose(); throw; }
