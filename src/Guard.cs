@@ -55,7 +55,7 @@ sealed class FeedbackGuard
             // Linear interpolation gives a sub-sample crossing time. _n - 1 is the previous
             // sample's index in the window.
             float t = (_n - 1) + (-_prev) / (x - _prev + 1e-12f);
-            if (_firstT < 0) _firstT = t;
+            if (_crossings == 0) _firstT = t;
             _lastT = t; _crossings++;
         }
         _prev = x; _n++;

@@ -822,7 +822,7 @@ internal sealed class MainForm : Form
           case "share":
             string show = RecFile(Arg(a, 2));
             if (show != null)
-              try { Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + show + "\"") { UseShellExecute = false }); } catch { }
+              try { Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + show + "\"") { UseShellExecute = false })?.Dispose(); } catch { }
             break;
           case "save": Later(() => SaveCopy(Arg(a, 2))); break;
         }

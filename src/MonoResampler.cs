@@ -26,6 +26,8 @@ sealed class MonoResampler
             output[o++] = a + (b - a) * f;
             _pos += step;
         }
+        // A full output drops the rest of the block, but the position still steps past it.
+        if (_pos <= n - 1) _pos += Math.Floor((n - 1 - _pos) / step + 1) * step;
         // Rebase the position onto the next block. With step 0.5 and n=4 it stops at 3.5 and
         // carries -0.5.
         _pos -= n;

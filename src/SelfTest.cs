@@ -225,9 +225,9 @@ internal sealed class SelfTest
         Engine.Shared.Record(true);
         await Wait(sec);
         Engine.Shared.Record(false);
-        // This waits up to 10 s for the list to grow. If it never grows, the first entry, an older
-        // take, is still analysed.
+        // This waits up to 10 s for the list to grow. If it never grows, there is no new take.
         for (int i = 0; i < 100 && _f.RecList().Count <= before; i++) await Wait(0.1);
+        if (_f.RecList().Count <= before) return (0, 0, 0);
         // The first entry of the list is read as the new take.
         string? name = _f.RecList().FirstOrDefault()?["name"]?.GetValue<string>();
         return name == null ? (0, 0, 0) : Analyse(Path.Combine(Paths.Recordings, name));

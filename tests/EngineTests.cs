@@ -56,6 +56,18 @@ public class EngineTests
         Assert.InRange(hz, 290, 310);
     }
 
+    // A block that outgrows the resampler's output leaves its place right for the next block.
+    [Fact]
+    public void ResamplerGoesOnAfterAFullOutput()
+    {
+        var rs = new MonoResampler();
+        var block = Enumerable.Repeat(0.5f, 100).ToArray();
+        var outp = new float[200];
+        Assert.Equal(10, rs.Run(block, 100, 1.0, outp.AsSpan(0, 10)));
+        Assert.Equal(100, rs.Run(block, 100, 1.0, outp));
+        Assert.All(outp.Take(100), v => Assert.Equal(0.5f, v));
+    }
+
     [Fact]
     public void SettingChangeIsHeardLive()
     {
