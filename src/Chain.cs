@@ -48,9 +48,8 @@ sealed class Chain
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public float Process(float x0)
+    public float Process(float x)
     {
-        float x = x0;
         if (_clean) x = _gate.Process(_hp.Process(x));
         x = _treble.Process(_mid.Process(_bass.Process(x)));
         if (_hearing) x = _comp.Process(_presence.Process(x));

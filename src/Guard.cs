@@ -32,9 +32,8 @@ sealed class FeedbackGuard
     { foreach (var n in _notches) n.Off(); Array.Clear(_notchHz); _duck = 1; _duckTarget = 1; _stable = 0; }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public float Process(float x0)
+    public float Process(float x)
     {
-        float x = x0;
         // Notches run before analysis, so a caught tone stops reading as tonal.
         for (int i = 0; i < N; i++) x = _notches[i].Process(x);
         Analyse(x);
