@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -38,7 +39,7 @@ internal sealed class SelfTest
     {
         _f = f; _dir = dir;
         // known settings, so the run does not depend on the machine it is on
-        Prefs.Update(new System.Text.Json.Nodes.JsonObject
+        Prefs.Update(new JsonObject
         {
             ["guard"] = false, ["lang"] = "en", ["theme"] = "light", ["inKey"] = "", ["outKey"] = "",
         });
@@ -134,7 +135,7 @@ internal sealed class SelfTest
         {
             // Results come back as JSON. Only a JSON string is unwrapped. Booleans and numbers
             // keep their raw text, so a bare true still compares equal to "true".
-            return System.Text.Json.Nodes.JsonNode.Parse(res) is System.Text.Json.Nodes.JsonValue v &&
+            return JsonNode.Parse(res) is JsonValue v &&
                    v.TryGetValue<string>(out var s) ? s ?? "" : res;
         }
         catch { return res; }
@@ -400,11 +401,11 @@ internal sealed class SelfTest
         // ---------- the sound devices and the test phone server ----------
         {
             var json = Devices.Json();
-            int nOut = (json["outputs"] as System.Text.Json.Nodes.JsonArray)?.Count ?? 0;
-            int nIn = (json["inputs"] as System.Text.Json.Nodes.JsonArray)?.Count ?? 0;
+            int nOut = (json["outputs"] as JsonArray)?.Count ?? 0;
+            int nIn = (json["inputs"] as JsonArray)?.Count ?? 0;
             Note($"sound devices on this PC: {nOut} speaker(s), {nIn} mic(s); Media Foundation: {(MediaFoundationReady.Ok ? "yes" : "no")}");
-            var outs = (json["outputs"] as System.Text.Json.Nodes.JsonArray) ?? new System.Text.Json.Nodes.JsonArray();
-            var ins = (json["inputs"] as System.Text.Json.Nodes.JsonArray) ?? new System.Text.Json.Nodes.JsonArray();
+            var outs = (json["outputs"] as JsonArray) ?? new JsonArray();
+            var ins = (json["inputs"] as JsonArray) ?? new JsonArray();
             foreach (var d in outs.Concat(ins))
                 Note($"  device: {d?["name"]} = {d?["kind"]}");
             eng.ClockOnly = nOut == 0;
@@ -413,7 +414,7 @@ internal sealed class SelfTest
             // tone.m4a is only made later, when Media Foundation is present, and before the link
             // test asks for it.
             _srv = new TestServer(Path.Combine(_dir, "tone.m4a"));
-            Prefs.Update(new System.Text.Json.Nodes.JsonObject { ["phoneAddr"] = "127.0.0.1:" + _srv.Port });
+            Prefs.Update(new JsonObject { ["phoneAddr"] = "127.0.0.1:" + _srv.Port });
         }
 
         // ---------- the screens come to life ----------
@@ -458,7 +459,7 @@ internal sealed class SelfTest
         Check("settings saved from the screens", Prefs.Str("lang") == "en" && Prefs.Str("theme") == "light", Prefs.Str("lang") + "/" + Prefs.Str("theme"));
 
         // ---------- put the drive through the same code a person's clicks use ----------
-        Prefs.Update(new System.Text.Json.Nodes.JsonObject
+        Prefs.Update(new JsonObject
         {
             ["inKey"] = "", ["outKey"] = "", ["guard"] = false,
         });
@@ -536,7 +537,7 @@ internal sealed class SelfTest
 
         // ---------- the phone microphone, over the air ----------
         eng.TestSource = false;
-        Prefs.Update(new System.Text.Json.Nodes.JsonObject
+        Prefs.Update(new JsonObject
         {
             ["inKey"] = "phone", ["phoneAddr"] = "127.0.0.1:" + _srv.Port,
         });
@@ -553,7 +554,7 @@ internal sealed class SelfTest
         eng.Stop(); await Wait(0.4);
         // After a stop, the phone must not be left searching.
         Check("phone stops cleanly", Phone.Shared.State != "looking", Phone.Shared.State);
-        Prefs.Update(new System.Text.Json.Nodes.JsonObject { ["inKey"] = "" });
+        Prefs.Update(new JsonObject { ["inKey"] = "" });
         eng.Settings(Prefs.Get());
 
         // the recordings still listed on the Record screen
