@@ -33,7 +33,7 @@ internal sealed class SelfTest
     /// that loop.
     /// </summary>
     volatile bool _feeding;
-    TestServer? _srv;
+    TestServer _srv;
 
     public SelfTest(MainForm f, string dir)
     {
@@ -188,14 +188,14 @@ internal sealed class SelfTest
             using WaveStream reader = file.EndsWith(".wav", StringComparison.OrdinalIgnoreCase)
                 ? new WaveFileReader(file)
                 : new MediaFoundationReader(file);
-            var mono = reader.ToSampleProvider();
-            int ch = mono.WaveFormat.Channels, sr = mono.WaveFormat.SampleRate;
+            var samples = reader.ToSampleProvider();
+            int ch = samples.WaveFormat.Channels, sr = samples.WaveFormat.SampleRate;
             var all = new List<float>();
             // The buffer is a whole number of frames, so stepping by ch always lands on the first
             // channel.
             var buf = new float[8192 * ch];
             int got;
-            while ((got = mono.Read(buf, 0, buf.Length)) > 0)
+            while ((got = samples.Read(buf, 0, buf.Length)) > 0)
                 for (int i = 0; i < got; i += ch) all.Add(buf[i]);
             int n = all.Count;
             // The middle half skips the start and the fade at the end. Below 100 samples, only the
@@ -230,7 +230,7 @@ internal sealed class SelfTest
         for (int i = 0; i < 100 && _f.RecList().Count <= before; i++) await Wait(0.1);
         if (_f.RecList().Count <= before) return (0, 0, 0);
         // The first entry of the list is read as the new take.
-        string? name = _f.RecList().FirstOrDefault()?["name"]?.GetValue<string>();
+        string name = _f.RecList().FirstOrDefault()?["name"]?.GetValue<string>();
         return name == null ? (0, 0, 0) : Analyse(Path.Combine(Paths.Recordings, name));
     }
 
