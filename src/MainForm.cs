@@ -297,7 +297,7 @@ internal sealed class MainForm : Form
       {
         // The resource is drained into memory and its stream closed here. The copy is rewound so
         // the response reads it from the start.
-        var ms = new System.IO.MemoryStream();
+        var ms = new MemoryStream();
         using (src) src.CopyTo(ms);
         ms.Position = 0;
         e.Response = _core.Environment.CreateWebResourceResponse(
@@ -367,7 +367,7 @@ internal sealed class MainForm : Form
         e.Cancel = true;
         if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var u) &&
             (u.Scheme == "http" || u.Scheme == "https" || u.Scheme == "mailto"))
-          Valnovik.Common.Browser.Open(u.ToString(), this);
+          Browser.Open(u.ToString(), this);
       };
       // New windows never open inside the app; only http and https addresses are passed on.
       _core.NewWindowRequested += (_, e) =>
@@ -375,7 +375,7 @@ internal sealed class MainForm : Form
         e.Handled = true;
         if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var u) &&
             (u.Scheme == "http" || u.Scheme == "https"))
-          Valnovik.Common.Browser.Open(u.ToString(), this);
+          Browser.Open(u.ToString(), this);
       };
       // Autoplay is the only permission the page is ever granted.
       _core.PermissionRequested += (_, e) =>
@@ -385,10 +385,10 @@ internal sealed class MainForm : Form
       {
         // The reloaded page must call init again before Emit sends anything.
         _ready = false;
-        Later(() => _core?.Navigate("https://app.micflow/index.html"));
+        Later(() => _core?.Navigate(Origin + "index.html"));
       };
       // Straight from the bundle - there is no server and no state to wait for.
-      _core.Navigate("https://app.micflow/index.html");
+      _core.Navigate(Origin + "index.html");
     }
     catch (Exception ex) when (ex is WebView2RuntimeNotFoundException || ex is FileNotFoundException)
     {
@@ -398,7 +398,7 @@ internal sealed class MainForm : Form
         Prefs.W("MicFlow needs Microsoft Edge WebView2, a free part of Windows. Open the download page?",
                 "يحتاج MicFlow إلى Microsoft Edge WebView2، وهو جزء مجاني من ويندوز. هل تفتح صفحة التنزيل؟"),
         "MicFlow", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
-        Valnovik.Common.Browser.Open(
+        Browser.Open(
           "https://developer.microsoft.com/microsoft-edge/webview2/", this);
     }
     catch (Exception ex) { Test?.Fail("start: " + ex.Message); }
@@ -466,7 +466,7 @@ internal sealed class MainForm : Form
   internal Task<string> Js(string code) =>
     _core?.ExecuteScriptAsync(code) ?? Task.FromResult("null");
 
-  internal Task CaptureAsync(System.IO.Stream s) =>
+  internal Task CaptureAsync(Stream s) =>
     _core.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, s);
 
   private void EngineEvent(string t, string d)
@@ -840,7 +840,7 @@ internal sealed class MainForm : Form
         return null;
 
       case "open":
-        if (Arg(a, 1) == "site") Valnovik.Common.Browser.Open("https://valnovik.app", this);
+        if (Arg(a, 1) == "site") Browser.Open("https://valnovik.app", this);
         if (Arg(a, 1) == "appinfo") OpenPrivacy();
         return null;
 
