@@ -101,10 +101,10 @@ internal sealed class SelfTest
         {
             Note("web: " + _f.NavLog + " prompts " + _f.PromptCount);
             await Shot("0-stuck");
-            var z = await Js("(() => { const r = {}; r.mfa = typeof window.MFA; r.href = location.href; " +
+            var page = await Js("(() => { const r = {}; r.mfa = typeof window.MFA; r.href = location.href; " +
                 "r.ready = document.readyState; r.err = window.__mfErr || ''; " +
                 "r.text = document.body ? document.body.innerText.slice(0, 160) : ''; return JSON.stringify(r); })()");
-            Note("page: " + z);
+            Note("page: " + page);
             // The probe runs asynchronously and returns at once. Its result is read from
             // window.__probe after 3 s.
             await Js("window.__probe = ''; (async () => { const o = []; for (const f of ['strings.js', " +
@@ -113,14 +113,14 @@ internal sealed class SelfTest
                 "try { await import('./' + f + '?probe'); o.push(f + ' import ok'); } catch (e) { o.push(f + ' import ' + e); } } " +
                 "window.__probe = o.join(' | '); })(); 1");
             await Wait(3);
-            var pr = await Js("String(window.__probe)");
-            Note("files: " + pr);
+            var files = await Js("String(window.__probe)");
+            Note("files: " + files);
             Note("console: " + _f.ConsoleLog.Replace("\n", " // "));
-            var old = _f.Js("String(prompt('MFA:[\"ping\"]'))");
+            var ping = _f.Js("String(prompt('MFA:[\"ping\"]'))");
             // The raw prompt call is raced against 5 s, so a bridge that never answers cannot
             // stall the diagnosis.
-            var done = await Task.WhenAny(old, Task.Delay(5000));
-            Note("prompt bridge: " + (done == old ? old.Result : "no answer in 5 s")
+            var done = await Task.WhenAny(ping, Task.Delay(5000));
+            Note("prompt bridge: " + (done == ping ? ping.Result : "no answer in 5 s")
                  + ", prompts seen " + _f.PromptCount);
         }
         catch (Exception e) { Note("diagnose failed: " + e.Message); }
